@@ -1,0 +1,33 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Documents;
+using System.IO;
+using System.Windows.Resources;
+
+namespace CEDownloader
+{
+	/// <summary>
+	/// Interaction logic for Help.xaml
+	/// </summary>
+	public partial class Help : Window
+	{
+
+		public Help ()
+		{
+	        this.InitializeComponent();
+
+			// Any load failure (resource not found, stream or RTF errors) only shows a message
+			// box; the window still opens with an empty document.
+			try {
+			TextRange r = new TextRange (rtfdoc.ContentStart, rtfdoc.ContentEnd);
+			StreamResourceInfo info = Application.GetResourceStream(new Uri("Resources\\help.rtf", UriKind.RelativeOrAbsolute));
+			r.Load (info.Stream, DataFormats.Rtf);
+			}
+			catch (SystemException ex) {
+            	MessageBox.Show (ex.Message, "Help Error");
+			}
+		}
+
+	}
+}

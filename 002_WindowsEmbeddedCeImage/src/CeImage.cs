@@ -1,0 +1,56 @@
+using std;
+using System;
+using System.Runtime.InteropServices;
+using System.Runtime.CompilerServices;
+
+namespace WindowsEmbeddedCeImage
+{
+    public class CeImage : IDisposable
+    {
+        private int m_ImageIdentifier;
+        private unsafe ImageFileSectionContent* m_ImageFileSectionContent;
+        private unsafe ImageModulesSectionContent* m_ImageModulesSectionContent;
+        private unsafe PtrImageRegistry* m_ImageRegistry;
+
+        private unsafe void ReleaseNativeResources()
+        {
+            ImageFileSectionContent* fileSection = m_ImageFileSectionContent;
+            if (fileSection != null)
+            {
+                // Each section's contents are destroyed before its own block is deleted, and a
+                // null pointer skips both steps.
+                Module1.DestroyImageFileSectionContent(fileSection);
+                Module1.delete((void*)fileSection);
+            }
+
+            ImageModulesSectionContent* modulesSection = m_ImageModulesSectionContent;
+            if (modulesSection != null)
+            {
+                Module1.DestroyImageModulesSectionContent(modulesSection);
+                Module1.delete((void*)modulesSection);
+            }
+
+            PtrImageRegistry* registry = m_ImageRegistry;
+            if (registry != null)
+            {
+                // The registry is held as PtrImageRegistry but destroyed as ImageRegistry, so the
+                // pointer is cast first.
+                Module1.DestroyImageRegistry((ImageRegistry*)registry);
+                Module1.delete((void*)registry);
+            }
+        }
+
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+        {
+            // Native memory is freed only on explicit disposal, and false frees nothing.
+            if (t)
+                ReleaseNativeResources();
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize((object)this);
+        }
+    }
+}
