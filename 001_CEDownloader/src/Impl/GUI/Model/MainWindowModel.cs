@@ -5,7 +5,7 @@ using System.Windows;
 
 using Microsoft.Win32;
 
-using CEDownloader.Impl.Common.Config;
+using CEDownloader.Impl.Configuration;
 using CEDownloader.Connection.Upd;
 using CEDownloader.Impl.CeImageReader;
 using CEDownloader.Impl.GUI.ViewModel;

@@ -147,6 +147,11 @@ namespace CEDownloader.Impl.GUI.ViewModel
             set;
         }
 
+        public System.Collections.IList ListItems
+        {
+            get { return isModuleSelected ? (System.Collections.IList)Modules : Files; }
+        }
+
         #endregion
     }
 }
