@@ -226,6 +226,19 @@ namespace CEDownloader.Tests
         }
 
         [Fact]
+        public void MissingImageFileEndsWithTheReason()
+        {
+            File.Delete(imageFile);
+            using (UdpClient peer = new UdpClient(0))
+            {
+                byte[] bootMe = CeDevice.BootMe();
+                peer.Send(bootMe, bootMe.Length, "127.0.0.1", serverPort);
+                WaitForStatus(imageFile);
+                Assert.False(panel.DownloadWaiting);
+            }
+        }
+
+        [Fact]
         public void FirstPacketThatIsNoBootMeEndsWithoutDownload()
         {
             WriteImage(2000);
