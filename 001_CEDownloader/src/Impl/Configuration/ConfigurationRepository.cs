@@ -53,10 +53,14 @@ namespace CEDownloader.Impl.Configuration
                 throw new ArgumentException(string.Format("There is no configuration named {0}", name));
             }
             Configuration.InitializeConfiguration();
+            if (recordSet == null)
+            {
+                return;
+            }
             foreach (PropertyInfo property in typeof(ApplicationConfiguration).GetProperties())
             {
                 SettingAttribute setting = (SettingAttribute)Attribute.GetCustomAttribute(property, typeof(SettingAttribute));
-                XElement element = (setting == null || recordSet == null) ? null : recordSet.Element(setting.Name);
+                XElement element = setting == null ? null : recordSet.Element(setting.Name);
                 if (element == null)
                 {
                     continue;
