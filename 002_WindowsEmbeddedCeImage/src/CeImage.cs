@@ -17,9 +17,11 @@ namespace WindowsEmbeddedCeImage
             if (fileSection != null)
             {
                 // Each section's contents are destroyed before its own block is deleted, and a
-                // null pointer skips both steps.
+                // null pointer skips both steps. Each field is then cleared, so a second Dispose
+                // frees nothing.
                 Module1.DestroyImageFileSectionContent(fileSection);
                 Module1.delete((void*)fileSection);
+                m_ImageFileSectionContent = null;
             }
 
             ImageModulesSectionContent* modulesSection = m_ImageModulesSectionContent;
@@ -27,6 +29,7 @@ namespace WindowsEmbeddedCeImage
             {
                 Module1.DestroyImageModulesSectionContent(modulesSection);
                 Module1.delete((void*)modulesSection);
+                m_ImageModulesSectionContent = null;
             }
 
             PtrImageRegistry* registry = m_ImageRegistry;
@@ -36,6 +39,7 @@ namespace WindowsEmbeddedCeImage
                 // pointer is cast first.
                 Module1.DestroyImageRegistry((ImageRegistry*)registry);
                 Module1.delete((void*)registry);
+                m_ImageRegistry = null;
             }
         }
 
