@@ -22,7 +22,9 @@ namespace CEDownloader
 			try {
 			TextRange r = new TextRange (rtfdoc.ContentStart, rtfdoc.ContentEnd);
 			StreamResourceInfo info = Application.GetResourceStream(new Uri("Resources\\help.rtf", UriKind.RelativeOrAbsolute));
-			r.Load (info.Stream, DataFormats.Rtf);
+			using (Stream helpStream = info.Stream) {
+			r.Load (helpStream, DataFormats.Rtf);
+			}
 			}
 			catch (SystemException ex) {
             	MessageBox.Show (ex.Message, "Help Error");

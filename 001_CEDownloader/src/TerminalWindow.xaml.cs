@@ -81,8 +81,8 @@ namespace CEDownloader
 
         private void RemoveContent(int countBytes)
         {
-            // Assumes countBytes is no more than the buffer length; a larger value makes
-            // SelectionStart negative.
+            // Removes at most what is shown, e.g. all of it when the buffer size is larger.
+            countBytes = Math.Min(countBytes, TerminalContent.Length);
             terminalData.SelectionStart = TerminalContent.Length - countBytes;
             terminalData.SelectionLength = countBytes;
             terminalData.Cut();
@@ -98,10 +98,11 @@ namespace CEDownloader
             int bufferSize = Convert.ToInt32(terminalDataContext.BufferSize);
             int currentContentSize = currentContent.Length;
             // Trims from the front so the kept text plus the new chunk is at most BufferSize; e.g.
-            // buffer 100, shown 90, new 30 drops the first 20 shown characters.
+            // buffer 100, shown 90, new 30 drops the first 20 shown characters. A chunk longer
+            // than BufferSize replaces all shown text and is shown whole.
             if (updatLength + currentContentSize > bufferSize)
             {
-                int removeIndex = updatLength + currentContentSize - bufferSize;
+                int removeIndex = Math.Min(updatLength + currentContentSize - bufferSize, currentContentSize);
                 currentContent = currentContent.Remove(0, removeIndex);
             }
             terminalData.Text = currentContent.Insert(currentContent.Length, terminalContent);

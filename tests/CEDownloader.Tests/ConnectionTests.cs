@@ -92,6 +92,12 @@ namespace CEDownloader.Tests
                     Assert.True(register.Connections.TryTake(out second, 5000));
                     Assert.Equal(first, ((UdpConnection)second).LocalPort);
                     Assert.Equal(new byte[] { 5 }, second.Recv());
+
+                    // Later datagrams come whole and at their own length.
+                    second.Open();
+                    device.Send(new byte[] { 6, 7 }, 2, "127.0.0.1", first);
+                    Assert.Equal(new byte[] { 6, 7 }, second.Recv());
+                    second.Close();
                 }
             }
             finally
@@ -99,6 +105,24 @@ namespace CEDownloader.Tests
                 Thread stop = new Thread(server.StopServer);
                 stop.Start();
                 Assert.True(stop.Join(5000));
+            }
+        }
+
+        [Fact]
+        public void ClientConnectionOpensOnAnyFreePortAndTalksToItsPeer()
+        {
+            using (UdpClient peer = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
+            {
+                UdpConnection connection = new UdpConnection(c => { }, "127.0.0.1", ((IPEndPoint)peer.Client.LocalEndPoint).Port);
+                connection.Open();
+                connection.Send(new byte[] { 1, 2 }, 2);
+                IPEndPoint from = null;
+                Assert.Equal(new byte[] { 1, 2 }, peer.Receive(ref from));
+                peer.Send(new byte[] { 3 }, 1, from);
+                byte[] reply = new byte[16];
+                Assert.Equal(1, connection.Recv(reply, reply.Length));
+                Assert.Equal(3, reply[0]);
+                connection.Close();
             }
         }
     }

@@ -13,7 +13,8 @@ namespace CEDownloader.Connection.Upd
     {
         private Socket clientSock;
         private IPEndPoint remoteEndpoint;
-        private IPEndPoint localEndpoint;
+        // Any free local port, unless the constructor names one.
+        private IPEndPoint localEndpoint = new IPEndPoint(IPAddress.Any, 0);
 
         //Used as spare package
         private Byte[] initPackage;
@@ -117,7 +118,7 @@ namespace CEDownloader.Connection.Upd
 
         /// <summary>
         /// Only set by the constructor that takes a connection port; with the other constructors
-        /// localEndpoint stays null and this getter throws.
+        /// it is 0, any free port.
         /// </summary>
         public int LocalPort
         {
@@ -189,11 +190,12 @@ namespace CEDownloader.Connection.Upd
             }
             try
             {
-                // The buffer has the full receive buffer size, not the datagram length, so the
-                // trailing bytes are zero and the caller cannot tell the real length.
+                // Read into a buffer of the full receive buffer size, then cut to the datagram's
+                // length.
                 next = new Byte[clientSock.ReceiveBufferSize];
                 EndPoint endp = (EndPoint)remoteEndpoint;
-                clientSock.ReceiveFrom(next, next.Length, SocketFlags.None, ref endp);
+                int n = clientSock.ReceiveFrom(next, next.Length, SocketFlags.None, ref endp);
+                Array.Resize(ref next, n);
                 return next;
             }
             catch (SocketException)

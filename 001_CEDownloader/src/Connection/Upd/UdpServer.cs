@@ -167,13 +167,22 @@ namespace CEDownloader.Connection.Upd
             }
             catch (SystemException e)
             {
+                // Set first, so the server goes on listening while the message is shown.
+                par.FinishedEvent.Set();
                 DisplayMessage.Instance.Show(StringPool.Instance.ErrorString(ErrorStrings.InternalError), e.Message, MessageIcons.ErrorIcon);
                 return;
             }
 
             IPEndPoint ep = (IPEndPoint)sender;
             string address = ep.Address.ToString();
-            if (!this.clientList.Contains(address))
+            // Closing connections remove their address from other threads. The lock is not held
+            // while the client is registered, because that waits for the UI thread.
+            bool isKnownClient;
+            lock (this.clientList)
+            {
+                isKnownClient = this.clientList.Contains(address);
+            }
+            if (!isKnownClient)
             {
                 // -1 means no port is free; the request is then dropped, and the device will be
                 // seen again on its next packet.
@@ -183,7 +192,10 @@ namespace CEDownloader.Connection.Upd
                 {
                     UdpConnection k = new UdpConnection(doRemoveConnection, p, address, ep.Port, clientData);
                     this.clientRegister.RegisterClient(k);
-                    this.clientList.Add(address);
+                    lock (this.clientList)
+                    {
+                        this.clientList.Add(address);
+                    }
                 }
             }
             // allow waiter thread, to proceed its listening
@@ -214,7 +226,10 @@ namespace CEDownloader.Connection.Upd
                     // that never opened has not used it.
                     PortManager.FreePort(ct.LocalPort);
                 }
-                this.clientList.Remove(ct.RemoteAddress);
+                lock (this.clientList)
+                {
+                    this.clientList.Remove(ct.RemoteAddress);
+                }
             }
         }
 

@@ -22,7 +22,10 @@ namespace CEDownloader.Impl.GUI
                 StreamResourceInfo sri = Application.GetResourceStream(resURL);
                 // The text is loaded as RTF straight into the named FlowDocument, replacing its
                 // empty content.
-                licensedocument.Load(sri.Stream, DataFormats.Rtf);
+                using (System.IO.Stream licenseStream = sri.Stream)
+                {
+                    licensedocument.Load(licenseStream, DataFormats.Rtf);
+                }
             }
             catch (SystemException e)
             {

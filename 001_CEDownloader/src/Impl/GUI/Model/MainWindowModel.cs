@@ -44,12 +44,15 @@ namespace CEDownloader.Impl.GUI.Model
 
                 // Init configuration repository (this also loads the default configuration)
                 configurationRepository = new ConfigurationRepository(repository);
-                // Loading errors are swallowed; the code below still uses configurationRepository
-                // and its Configuration, so it throws there if construction failed.
                 configurationRepository.LoadConfiguration("default");
             }
-            catch (System.Exception)
+            catch (System.Exception ex)
             {
+                // Without its repository the program can't start; the reason is shown, and the
+                // program ends.
+                MessageBox.Show(string.Format("Failed to load the configuration repository, Reason: {0:s}", ex.Message), "Error");
+                Application.Current.Shutdown();
+                return;
             }   
 
             // create the main window
@@ -261,10 +264,12 @@ namespace CEDownloader.Impl.GUI.Model
             if (scm.SaveConfiguration)
             {
                 configurationRepository.SaveConfiguration(scm.ConfigurationName);
-                // A name that is already present is added again, so the lists can hold duplicates.
-                configurationRepository.AvailableRecordSets.Add(scm.ConfigurationName);
-
-                this.mainWindowVM.Configurations.Add(scm.ConfigurationName);
+                // A name that is already present was saved over and is not added again.
+                if (!configurationRepository.AvailableRecordSets.Contains(scm.ConfigurationName))
+                {
+                    configurationRepository.AvailableRecordSets.Add(scm.ConfigurationName);
+                    this.mainWindowVM.Configurations.Add(scm.ConfigurationName);
+                }
                 this.mainWindowVM.SelectedConfiguration = scm.ConfigurationName;
             }
         }
