@@ -1,6 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
-using System.Runtime.CompilerServices;
 
 namespace WindowsEmbeddedCeImage
 {
@@ -19,16 +17,16 @@ namespace WindowsEmbeddedCeImage
                 // Each section's contents are destroyed before its own block is deleted, and a
                 // null pointer skips both steps. Each field is then cleared, so a second Dispose
                 // frees nothing.
-                Module1.DestroyImageFileSectionContent(fileSection);
-                Module1.delete((void*)fileSection);
+                NativeImageSections.DestroyImageFileSectionContent(fileSection);
+                NativeImageSections.Delete(fileSection);
                 m_ImageFileSectionContent = null;
             }
 
             ImageModulesSectionContent* modulesSection = m_ImageModulesSectionContent;
             if (modulesSection != null)
             {
-                Module1.DestroyImageModulesSectionContent(modulesSection);
-                Module1.delete((void*)modulesSection);
+                NativeImageSections.DestroyImageModulesSectionContent(modulesSection);
+                NativeImageSections.Delete(modulesSection);
                 m_ImageModulesSectionContent = null;
             }
 
@@ -37,23 +35,23 @@ namespace WindowsEmbeddedCeImage
             {
                 // The registry is held as PtrImageRegistry but destroyed as ImageRegistry, so the
                 // pointer is cast first.
-                Module1.DestroyImageRegistry((ImageRegistry*)registry);
-                Module1.delete((void*)registry);
+                NativeImageSections.DestroyImageRegistry((ImageRegistry*)registry);
+                NativeImageSections.Delete(registry);
                 m_ImageRegistry = null;
             }
         }
 
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool t)
+        protected virtual void Dispose(bool disposing)
         {
             // Native memory is freed only on explicit disposal, and false frees nothing.
-            if (t)
+            if (disposing)
                 ReleaseNativeResources();
         }
 
         public void Dispose()
         {
             Dispose(true);
-            GC.SuppressFinalize((object)this);
+            GC.SuppressFinalize(this);
         }
     }
 }

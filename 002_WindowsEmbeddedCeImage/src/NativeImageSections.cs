@@ -43,7 +43,7 @@ namespace WindowsEmbeddedCeImage
     /// Releases the native blocks; every block and its content are allocated with
     /// Marshal.AllocHGlobal.
     /// </summary>
-    internal static unsafe class Module1
+    internal static unsafe class NativeImageSections
     {
         public static void DestroyImageFileSectionContent(ImageFileSectionContent* section)
         {
@@ -60,7 +60,7 @@ namespace WindowsEmbeddedCeImage
             Release(ref registry->Content);
         }
 
-        public static void delete(void* block)
+        public static void Delete(void* block)
         {
             Marshal.FreeHGlobal((IntPtr)block);
         }
