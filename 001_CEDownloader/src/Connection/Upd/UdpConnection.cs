@@ -25,9 +25,9 @@ namespace CEDownloader.Connection.Upd
         /// </summary>
         /// <param name="removeClient">Callback for removing the client, if it closes the connection.</param>
         /// <param name="ep">IPEndPoint of the client to connect to.</param>
-        /// <param name="ip">Already received client request received, if the client was not known yet. The connection filter adds
+        /// <param name="initPackage">Already received client request received, if the client was not known yet. The connection filter adds
         /// a special initialization package, to be sure, that the client will not lose this package.</param>
-        public UdpConnection(Action<UdpConnection> removeClient, IPEndPoint ep, Byte[] ip)
+        public UdpConnection(Action<UdpConnection> removeClient, IPEndPoint ep, Byte[] initPackage)
         {
             this.removeClientFromServer = removeClient;
             // The endpoint is rebuilt from address and port, so later port changes through
@@ -35,8 +35,8 @@ namespace CEDownloader.Connection.Upd
             remoteEndpoint = new IPEndPoint(ep.Address, ep.Port);
             // The first packet is copied, so the caller may reuse its buffer; it is handed out by
             // the first Recv call before any socket read.
-            initPackage = new Byte[ip.Length];
-            Array.Copy(ip, initPackage, ip.Length);
+            this.initPackage = new Byte[initPackage.Length];
+            Array.Copy(initPackage, this.initPackage, initPackage.Length);
         }
 
         /// <summary>
@@ -159,13 +159,12 @@ namespace CEDownloader.Connection.Upd
 
         public int Send(byte[] data, int size)
         {
-            int k = 0;
+            int sent = 0;
             try
             {
                 // Every send goes to the current remote endpoint, which Recv may have moved to a
                 // new port.
-                EndPoint endp = remoteEndpoint;
-                k = clientSock.SendTo(data, 0, size, SocketFlags.None, endp);
+                sent = clientSock.SendTo(data, 0, size, SocketFlags.None, remoteEndpoint);
             }
             catch
             {
@@ -173,7 +172,7 @@ namespace CEDownloader.Connection.Upd
                 // connection.
                 throw new ConnectionLostException();
             }
-            return k;
+            return sent;
         }
 
         public byte[] Recv()
@@ -193,7 +192,7 @@ namespace CEDownloader.Connection.Upd
                 // Read into a buffer of the full receive buffer size, then cut to the datagram's
                 // length.
                 next = new Byte[clientSock.ReceiveBufferSize];
-                EndPoint endp = (EndPoint)remoteEndpoint;
+                EndPoint endp = remoteEndpoint;
                 int n = clientSock.ReceiveFrom(next, next.Length, SocketFlags.None, ref endp);
                 Array.Resize(ref next, n);
                 return next;
@@ -239,11 +238,11 @@ namespace CEDownloader.Connection.Upd
                 if (n < initPackage.Length)
                 {
                     // remove used memory
-                    int k = initPackage.Length - n;
-                    Byte[] tmp1 = new byte[k];
-                    Array.Copy(initPackage, n, tmp1, 0, k);
+                    int remaining = initPackage.Length - n;
+                    Byte[] rest = new byte[remaining];
+                    Array.Copy(initPackage, n, rest, 0, remaining);
                     // futher copies
-                    initPackage = tmp1;
+                    initPackage = rest;
                 }
                 else
                 {
@@ -261,7 +260,7 @@ namespace CEDownloader.Connection.Upd
             // Normal read operation.
             try
             {
-                EndPoint endp = (EndPoint)remoteEndpoint;
+                EndPoint endp = remoteEndpoint;
                 int result = clientSock.ReceiveFrom(destination, size, SocketFlags.None, ref endp);
                 // The device may answer from another port; the remote port follows the last sender
                 // so that later sends reach it.

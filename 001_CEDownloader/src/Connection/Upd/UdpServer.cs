@@ -97,8 +97,7 @@ namespace CEDownloader.Connection.Upd
             }
             catch
             {
-                SystemResouceException sre = new SystemResouceException(server, StringPool.Instance.ErrorString(ErrorStrings.SetupServerFailed));
-                throw sre;
+                throw new SystemResouceException(server, StringPool.Instance.ErrorString(ErrorStrings.SetupServerFailed));
             }
             // inital values
             this.asyncReadFinished = new AutoResetEvent(false);
@@ -134,8 +133,7 @@ namespace CEDownloader.Connection.Upd
         /// </summary>
         public bool StartServer()
         {
-            ThreadStart ts = new ThreadStart(this.RunServer);
-            this.scanThread = new Thread(ts);
+            this.scanThread = new Thread(this.RunServer);
             this.scanThread.Start();
             return true;
         }
@@ -190,8 +188,8 @@ namespace CEDownloader.Connection.Upd
                 // no free port, so do nothing
                 if (-1 != p)
                 {
-                    UdpConnection k = new UdpConnection(doRemoveConnection, p, address, ep.Port, clientData);
-                    this.clientRegister.RegisterClient(k);
+                    UdpConnection connection = new UdpConnection(doRemoveConnection, p, address, ep.Port, clientData);
+                    this.clientRegister.RegisterClient(connection);
                     lock (this.clientList)
                     {
                         this.clientList.Add(address);
@@ -215,20 +213,19 @@ namespace CEDownloader.Connection.Upd
         }
 
 
-        public void RemoveClient(UdpConnection c)
+        public void RemoveClient(UdpConnection connection)
         {
-            UdpConnection ct = (UdpConnection)c;
-            if (ct != null)
+            if (connection != null)
             {
-                if (ct.IsConnected)
+                if (connection.IsConnected)
                 {
                     // The port is only handed back if the socket was bound, because a connection
                     // that never opened has not used it.
-                    PortManager.FreePort(ct.LocalPort);
+                    PortManager.FreePort(connection.LocalPort);
                 }
                 lock (this.clientList)
                 {
-                    this.clientList.Remove(ct.RemoteAddress);
+                    this.clientList.Remove(connection.RemoteAddress);
                 }
             }
         }
