@@ -26,8 +26,8 @@ namespace CEDownloader.Impl.GUI.ViewModel
         {
             // Each command forwards its parameter to the matching method below, which does not use
             // it.
-            abortTransferCommand = new DelegateCommand(new Action<object>(new CommandDestination(AbortTransfer).Invoke));
-            startTransferCommand = new DelegateCommand(new Action<object>(new CommandDestination(StartTransfer).Invoke));
+            abortTransferCommand = new DelegateCommand(AbortTransfer);
+            startTransferCommand = new DelegateCommand(StartTransfer);
         }
 
         // Fields
