@@ -40,21 +40,21 @@ namespace CEDownloader.Transfer
         /// <returns>Command header</returns>
         public byte[] GetHeader()
         {
-            byte[] temp = new byte[this.Size];
+            byte[] header = new byte[this.Size];
 
             // BitConverter follows the machine's byte order, so on little-endian hosts the id goes
             // out low byte first.
-            Array.Copy(BitConverter.GetBytes(this.headerId), temp, 4);
+            Array.Copy(BitConverter.GetBytes(this.headerId), header, 4);
             // Only the first byte of each widened value is copied, which on little-endian hosts is
             // the field value itself.
-            Array.Copy(BitConverter.GetBytes((short) this.service), 0, temp, 4, 1);
-            Array.Copy(BitConverter.GetBytes((short) this.flags), 0, temp, 5, 1);
-            Array.Copy(BitConverter.GetBytes((short) this.seqNum), 0, temp, 6, 1);
-            Array.Copy(BitConverter.GetBytes((short) this.cmd), 0, temp, 7, 1);
+            Array.Copy(BitConverter.GetBytes((short) this.service), 0, header, 4, 1);
+            Array.Copy(BitConverter.GetBytes((short) this.flags), 0, header, 5, 1);
+            Array.Copy(BitConverter.GetBytes((short) this.seqNum), 0, header, 6, 1);
+            Array.Copy(BitConverter.GetBytes((short) this.cmd), 0, header, 7, 1);
             // Bytes 8-11 are always written as zero; dataBlock is never copied into the header.
-            Array.Copy(BitConverter.GetBytes(0), 0, temp, 8, 4);
+            Array.Copy(BitConverter.GetBytes(0), 0, header, 8, 4);
 
-            return temp;
+            return header;
         }
 
         /// <summary>

@@ -231,10 +231,10 @@ namespace CEDownloader.Impl.GUI.Model
             ofd.Multiselect = false;
             ofd.RestoreDirectory = true;
             
-            Nullable<bool> dialogResult = ofd.ShowDialog(this.applicationMainWindow);
+            bool? dialogResult = ofd.ShowDialog(this.applicationMainWindow);
 
             // A cancelled or closed dialog gives false or null and changes nothing.
-            if (dialogResult.GetValueOrDefault() && dialogResult.HasValue && ofd.FileName.Length != 0)
+            if (dialogResult == true && ofd.FileName.Length != 0)
             {
                 // add the new file name to the configuration
                 if (!configurationRepository.Configuration.ImageFiles.Contains(ofd.FileName))

@@ -78,7 +78,7 @@ namespace CEDownloader.Impl.GUI.ViewModel
         {
             // Only the exact string "Modules" sets the flag; null, any other string or a
             // non-string selection clears it.
-            this.isModuleSelected = (("Modules" == selection as string) ? true : false);
+            this.isModuleSelected = "Modules" == selection as string;
             this.OnPropertyChanged("ViewType");
             this.OnPropertyChanged("ListItems");
         }
