@@ -184,11 +184,11 @@ namespace CEDownloader.Connection.Upd
             {
                 // -1 means no port is free; the request is then dropped, and the device will be
                 // seen again on its next packet.
-                int p = PortManager.GetNextFreePort();
+                int port = PortManager.GetNextFreePort();
                 // no free port, so do nothing
-                if (-1 != p)
+                if (-1 != port)
                 {
-                    UdpConnection connection = new UdpConnection(doRemoveConnection, p, address, ep.Port, clientData);
+                    UdpConnection connection = new UdpConnection(doRemoveConnection, port, address, ep.Port, clientData);
                     this.clientRegister.RegisterClient(connection);
                     lock (this.clientList)
                     {

@@ -9,10 +9,10 @@ namespace CEDownloader.Impl.Configuration
         /// Sets every property that has a SettingAttribute to its default, and every
         /// List&lt;string&gt; setting to a fresh empty list.
         /// </summary>
-        public static void InitializeConfiguration(this ApplicationConfiguration o)
+        public static void InitializeConfiguration(this ApplicationConfiguration configuration)
         {
             // Init all properties, and create strings list.
-            foreach (PropertyInfo aProperty in o.GetType().GetProperties())
+            foreach (PropertyInfo aProperty in configuration.GetType().GetProperties())
             {
                 // Properties with no custom attributes at all are skipped and keep their current
                 // value.
@@ -45,7 +45,7 @@ namespace CEDownloader.Impl.Configuration
                                 value = mySetting.DefaultValue;
                             }
 
-                            aProperty.SetValue(o, value, null);
+                            aProperty.SetValue(configuration, value, null);
                         }
                     }
                 }
